@@ -96,11 +96,13 @@ namespace AnalyseToolUpdaterConsole
                 try
                 {
                     // A process can exit between the scan and this check; Kill on an exited or
-                    // inaccessible process throws and is logged as a warning, not counted.
+                    // inaccessible process throws and is logged as a warning, not counted. Kill
+                    // only starts the ending, so the exit is awaited before the file is moved.
                     if (!p.HasExited)
                     {
                         Log($"KILL PID {p.Id} ({p.ProcessName})");
                         p.Kill();
+                        p.WaitForExit();
                         killed++;
                     }
                 }
@@ -124,12 +126,13 @@ namespace AnalyseToolUpdaterConsole
                 if (string.IsNullOrEmpty(mySid)) return true;
 
                 using (var searcher = new ManagementObjectSearcher(
-                    $"SELECT Handle,OwnerSid FROM Win32_Process WHERE Handle = '{p.Id}'"))
+                    $"SELECT Handle FROM Win32_Process WHERE Handle = '{p.Id}'"))
                 using (var results = searcher.Get())
                 {
                     foreach (ManagementObject mo in results)
                     {
-                        var sid = mo["OwnerSid"] as string;
+                        // Win32_Process has no OwnerSid property: the owner comes from GetOwnerSid.
+                        var sid = mo.InvokeMethod("GetOwnerSid", null, null)?["Sid"] as string;
                         return string.Equals(sid, mySid, StringComparison.OrdinalIgnoreCase);
                     }
                 }
@@ -216,7 +219,8 @@ namespace AnalyseToolUpdaterConsole
 
         /// <summary>
         /// Order matters: the old file is moved to .bak first so the target name is free. If the
-        /// new file cannot be placed, the .bak stays on disk and the exception reaches Main.
+        /// new file cannot be placed, the .bak is moved back to the target name and the exception
+        /// reaches Main.
         /// </summary>
         private static void ReplaceExecutable(string targetExe, string newExe)
         {
@@ -236,7 +240,12 @@ namespace AnalyseToolUpdaterConsole
                 File.Move(targetExe, bak);
 
             // новий -> target
-            TryMoveOrCopy(newExe, targetExe);
+            try { TryMoveOrCopy(newExe, targetExe); }
+            catch
+            {
+                if (File.Exists(bak)) { TryDeleteFile(targetExe); File.Move(bak, targetExe); }
+                throw;
+            }
 
             // Прибираємо .bak
             TryDeleteFile(bak);
